@@ -120,7 +120,7 @@ namespace Torritix.SupportAssist.Client.Plugin.TpmHelper
                 }
 
                 //chack if Tpm registration is already done
-                bool isTpmReisteredInApplication = CentralDataStore.GetAppSettingsValueAsync(EAppSetting.IsTpmRegistrationSuccess).GetAsyncResult(false).GetBoolValueFromString();
+                bool isTpmReisteredInApplication = CentralDataStore.GetAppSettingsValueAsync(EAppSetting.IsTpmRegistered).GetAsyncResult(false).GetBoolValueFromString();
                 if (isTpmReisteredInApplication)
                 {
                     _logger.Info("Tpm registration is already done");
@@ -189,7 +189,7 @@ namespace Torritix.SupportAssist.Client.Plugin.TpmHelper
                     _logger.Info($"TPM registration successful");
 
                     //Save the result
-                    CentralDataStore.SaveAppSettingValueAsync(EAppSetting.IsTpmRegistrationSuccess, "true").GetAsyncResult(false);
+                    CentralDataStore.SaveAppSettingValueAsync(EAppSetting.IsTpmRegistered, "true").GetAsyncResult(false);
                     //Unsubscribe for Retry if available
                     UnsubscribeTpmRegistrationRetryJob();
                     // Cleared before the success event is raised, so handlers of that event see no

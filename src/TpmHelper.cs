@@ -252,10 +252,10 @@ namespace Torritix.SupportAssist.Client.Plugin.TpmHelper
                     {
                         _logger.Info("Setting retry count to 0 and attempting tpm registration");
                         //Resetting registration retry count incase not reset from previous execution
-                        CentralDataStore.SaveAppSettingValueAsync(EAppSetting.TpmRegistrationRetriedCount, "0").GetAsyncResult<bool>();
+                        CentralDataStore.SaveAppSettingValueAsync(EAppSetting.TpmRegistrationRetryCount, "0").GetAsyncResult<bool>();
 
                         //Clean existing retry policy and or job. 
-                        Scheduler.UnRegisterAsync(EScheduleEventName.TpmRegistrationRetryEvent.ToString()).GetAsyncResult<bool>();
+                        Scheduler.UnRegisterAsync(EScheduleEventName.HalfHourTpmRegistrationRetryJob.ToString()).GetAsyncResult<bool>();
 
                         //Attempt tpm registration
                         _deviceManagerHandler.DoTpmRegistrationAsync().GetAsyncResult<bool>();
@@ -269,13 +269,13 @@ namespace Torritix.SupportAssist.Client.Plugin.TpmHelper
                     // The retry event handler is wired up again only when the scheduler still
                     // holds criteria for the retry event, because subscriptions do not survive a
                     // restart.
-                    bool isScheduledCriteriaAvailable = Scheduler.IsScheduledCriteriaAvailableAsync(EScheduleEventName.TpmRegistrationRetryEvent.ToString()).GetAsyncResult<bool>();
+                    bool isScheduledCriteriaAvailable = Scheduler.IsScheduledCriteriaAvailableAsync(EScheduleEventName.HalfHourTpmRegistrationRetryJob.ToString()).GetAsyncResult<bool>();
                     if (isScheduledCriteriaAvailable)
                     {
                         // Unregistering first keeps RetryTpmRegistration from being subscribed
                         // twice if this path runs again.
-                        Agent.UnregisterForEvent(EScheduleEventName.TpmRegistrationRetryEvent.ToString(), _deviceManagerHandler.RetryTpmRegistration); //To prevent duplicate subscription
-                        Agent.RegisterForEvent(EScheduleEventName.TpmRegistrationRetryEvent.ToString(), _deviceManagerHandler.RetryTpmRegistration); //To perform retry tpm registration
+                        Agent.UnregisterForEvent(EScheduleEventName.HalfHourTpmRegistrationRetryJob.ToString(), _deviceManagerHandler.RetryTpmRegistration); //To prevent duplicate subscription
+                        Agent.RegisterForEvent(EScheduleEventName.HalfHourTpmRegistrationRetryJob.ToString(), _deviceManagerHandler.RetryTpmRegistration); //To perform retry tpm registration
                     }
                 }
 
@@ -391,7 +391,7 @@ namespace Torritix.SupportAssist.Client.Plugin.TpmHelper
                 // Storing the Expired value in the retry count, together with removing the retry
                 // job, stops further scheduled retries until the count is reset at a later first
                 // start.
-                CentralDataStore.SaveAppSettingValueAsync(EAppSetting.TpmRegistrationRetriedCount, ((int)RegistrationRetriedCount.Expired).ToString()).GetAsyncResult<bool>();
+                CentralDataStore.SaveAppSettingValueAsync(EAppSetting.TpmRegistrationRetryCount, ((int)RegistrationRetriedCount.Expired).ToString()).GetAsyncResult<bool>();
                 _deviceManagerHandler.UnsubscribeTpmRegistrationRetryJob();
             }
             catch (Exception e)
@@ -427,7 +427,7 @@ namespace Torritix.SupportAssist.Client.Plugin.TpmHelper
                 // field just before it is nulled can still reach a disposed handle.
                 _tpmRegistrationManualResetEvent?.WaitOne(TimeSpan.FromMinutes(3));
                 isTpmRegistered = CentralDataStore.GetAppSettingsValueAsync(EAppSetting.IsTpmRegistered).GetAsyncResult<string>().GetBoolValueFromString();
-                var tpmRegTaskAvailable = Scheduler.IsScheduledCriteriaAvailableAsync(EScheduleEventName.TpmRegistrationRetryEvent.ToString()).GetAsyncResult();
+                var tpmRegTaskAvailable = Scheduler.IsScheduledCriteriaAvailableAsync(EScheduleEventName.HalfHourTpmRegistrationRetryJob.ToString()).GetAsyncResult();
 
                 bool isTpmRegInProgress = _deviceManagerHandler.IsTpmRegistrationInProgress;
 
@@ -454,7 +454,7 @@ namespace Torritix.SupportAssist.Client.Plugin.TpmHelper
                         _logger.Info("Tpm registration failed after force retry. Setting retry expired");
                         // A failed forced attempt ends the retry cycle, in the same way
                         // DisableTpmStatus does, but it leaves IsTpmRegistered untouched.
-                        CentralDataStore.SaveAppSettingValueAsync(EAppSetting.TpmRegistrationRetriedCount, ((int)RegistrationRetriedCount.Expired).ToString()).GetAsyncResult();
+                        CentralDataStore.SaveAppSettingValueAsync(EAppSetting.TpmRegistrationRetryCount, ((int)RegistrationRetriedCount.Expired).ToString()).GetAsyncResult();
                         _deviceManagerHandler.UnsubscribeTpmRegistrationRetryJob();
                     }
                 }
