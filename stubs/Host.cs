@@ -13,6 +13,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Torritix.Client.Framework.Common;
 using Torritix.SupportAssist.Client.DomainModel;
+using Torritix.SupportAssist.Client.Logger;
 
 namespace Torritix.Client.Framework.Interfaces
 {
@@ -128,6 +129,7 @@ namespace Torritix.SupportAssist.Client.AgentContracts
 
         public Task<bool> RegisterOrUpdateAsync(SchedulerConfiguration configuration, string eventName, int delayInMinutes)
         {
+            LogManager.GetLogger(typeof(Scheduler)).Info($"Job {eventName} set, every {configuration.TimeIntervalInMinutes} minutes");
             _jobs[eventName] = configuration;
             return Task.FromResult(true);
         }
