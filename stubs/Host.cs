@@ -23,7 +23,7 @@ namespace Torritix.Client.Framework.Interfaces
     public class Agent : IAgent
     {
         private readonly object[] _plugins;
-        private readonly Dictionary<string, List<EventHandler<EventManagerArgs>>> _handlers = new Dictionary<string, List<EventHandler<EventManagerArgs>>>();
+        private readonly Dictionary<string, EventHandler<EventManagerArgs>> _handlers = new Dictionary<string, EventHandler<EventManagerArgs>>();
 
         public Agent(params object[] plugins)
         {
@@ -34,11 +34,7 @@ namespace Torritix.Client.Framework.Interfaces
         {
             lock (_handlers)
             {
-                if (!_handlers.TryGetValue(eventName, out var handlers))
-                {
-                    _handlers[eventName] = handlers = new List<EventHandler<EventManagerArgs>>();
-                }
-                handlers.Add(handler);
+                _handlers[eventName] = _handlers.GetValueOrDefault(eventName) + handler;
             }
         }
 
@@ -46,24 +42,18 @@ namespace Torritix.Client.Framework.Interfaces
         {
             lock (_handlers)
             {
-                if (_handlers.TryGetValue(eventName, out var handlers))
-                {
-                    handlers.Remove(handler);
-                }
+                _handlers[eventName] = _handlers.GetValueOrDefault(eventName) - handler;
             }
         }
 
         public void RaiseEvent(string eventName, object sender, EventManagerArgs args)
         {
-            EventHandler<EventManagerArgs>[] handlers;
+            EventHandler<EventManagerArgs> handlers;
             lock (_handlers)
             {
-                handlers = _handlers.TryGetValue(eventName, out var registered) ? registered.ToArray() : Array.Empty<EventHandler<EventManagerArgs>>();
+                handlers = _handlers.GetValueOrDefault(eventName);
             }
-            foreach (var handler in handlers)
-            {
-                handler(sender, args);
-            }
+            handlers?.Invoke(sender, args);
         }
 
         public object GetPlugin(Type pluginType)
