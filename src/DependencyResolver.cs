@@ -89,9 +89,12 @@ namespace Torritix.SupportAssist.Client.Plugin.TpmHelper
 
                 var collection = new ServiceCollection();
 
-                // The null check above is outside the lock, so two first callers can each build a
-                // provider and the last one assigned wins.
+                // Checked again under the lock, so two first callers build one provider between them.
                 lock(_syncObject) {
+                if (ServiceProvider != null)
+                {
+                    return ServiceProvider;
+                }
                 collection.AddSingleton<IPluginResolver, PluginResolver>();
                 collection.AddSingleton<IDeviceManagerHandler, DeviceManagerHandler>();
                 collection.AddSingleton<IEncryptionDecryption, EncryptionDecryption>();
