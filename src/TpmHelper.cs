@@ -424,8 +424,15 @@ namespace Torritix.SupportAssist.Client.Plugin.TpmHelper
                 // Blocks status checks until StartTpmHelperPlugin finishes, at most three minutes.
                 // The event is set, disposed and nulled in that method's finally block, so the
                 // null-conditional skips the wait once startup is done. A check that reads the
-                // field just before it is nulled can still reach a disposed handle.
-                _tpmRegistrationManualResetEvent?.WaitOne(TimeSpan.FromMinutes(3));
+                // field just before it is nulled finds it disposed.
+                try
+                {
+                    _tpmRegistrationManualResetEvent?.WaitOne(TimeSpan.FromMinutes(3));
+                }
+                catch (ObjectDisposedException)
+                {
+                    // Disposed only after it was set: startup is done.
+                }
                 isTpmRegistered = CentralDataStore.GetAppSettingsValueAsync(EAppSetting.IsTpmRegistered).GetAsyncResult<string>().GetBoolValueFromString();
                 var tpmRegTaskAvailable = Scheduler.IsScheduledCriteriaAvailableAsync(EScheduleEventName.HalfHourTpmRegistrationRetryJob.ToString()).GetAsyncResult();
 
