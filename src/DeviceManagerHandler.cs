@@ -176,8 +176,8 @@ namespace Torritix.SupportAssist.Client.Plugin.TpmHelper
                     _logger.Error($"JWT string is null/empty.");
                     _responseEvent = new AutoResetEvent(false);
                     _responseEvent.WaitOne(3000);
-                    // The field is cleared before Dispose so a late handler finds null and does
-                    // not signal a disposed event.
+                    // The field is cleared before Dispose so a late handler mostly finds null; one
+                    // that read it just before finds it disposed and lets it be.
                     var responseEvent = _responseEvent;
                     _responseEvent = null;
                     responseEvent.Dispose();
@@ -471,7 +471,14 @@ namespace Torritix.SupportAssist.Client.Plugin.TpmHelper
             {
                 // Ends the 3000 ms wait in DoTpmRegistrationAsync early. Null when no one is
                 // waiting.
-                _responseEvent?.Set();
+                try
+                {
+                    _responseEvent?.Set();
+                }
+                catch (ObjectDisposedException)
+                {
+                    // The wait has just timed out and disposed it: there is nothing left to end.
+                }
             }
         }
 
