@@ -570,9 +570,9 @@ namespace Torritix.SupportAssist.Client.Plugin.TpmHelper
                 var deviceDetails = CentralDataStore.GetDeviceDetailsAsync().GetAsyncResult(false);
                 var spenumerated = deviceDetails?.ServiceTag;
 
-                // This is an ordinal comparison that is case sensitive. If both values are null
-                // they count as equal and the check passes.
-                if (!string.Equals(serviceTag, spenumerated))
+                // This is an ordinal comparison that is case sensitive. A token without a service
+                // tag never passes, even when the device details have none either.
+                if (string.IsNullOrEmpty(serviceTag) || !string.Equals(serviceTag, spenumerated))
                 {
                     _logger.Error($"JWT validation failed, Jwt st: {serviceTag} and SA st: {spenumerated} ");
                     return false;

@@ -1,5 +1,7 @@
 using System;
+using System.IdentityModel.Tokens.Jwt;
 using System.IO;
+using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -26,15 +28,21 @@ namespace TpmHelperTests
         /// </summary>
         private sealed class Host
         {
-            public readonly CentralDataStore Store = new CentralDataStore(ServiceTag);
+            public readonly CentralDataStore Store;
             public readonly Scheduler Scheduler = new Scheduler();
             private readonly PolicyManager _policyManager;
-            private readonly EnhancedDeviceManager _deviceManager;
+            private readonly IEnhancedDeviceManagerSimple _deviceManager;
 
             public Host(string tokenServiceTag = ServiceTag, params EFeatureName[] featuresTurnedOff)
+                : this(ServiceTag, new EnhancedDeviceManager(tokenServiceTag), featuresTurnedOff)
             {
+            }
+
+            public Host(string deviceServiceTag, IEnhancedDeviceManagerSimple deviceManager, params EFeatureName[] featuresTurnedOff)
+            {
+                Store = new CentralDataStore(deviceServiceTag);
                 _policyManager = new PolicyManager(featuresTurnedOff);
-                _deviceManager = new EnhancedDeviceManager(tokenServiceTag);
+                _deviceManager = deviceManager;
                 Agent = new Agent(Store, Scheduler, _policyManager, _deviceManager);
             }
 
@@ -57,6 +65,19 @@ namespace TpmHelperTests
                 Agent = new Agent(Store, Scheduler, _policyManager, _deviceManager);
                 return Start();
             }
+        }
+
+        /// <summary>
+        /// A registration server whose token carries no service tag claim
+        /// </summary>
+        private sealed class UntaggedTokenDeviceManager : IEnhancedDeviceManagerSimple
+        {
+            public event EventHandler<ResponseEventArgs> RegistrationResponse { add { } remove { } }
+
+            public Task<string> GetJwt(string serverUrl, IWebProxy proxy) => Task.FromResult(new JwtSecurityTokenHandler().WriteToken(new JwtSecurityToken()));
+            public Task<(byte[] digest, byte[] signature)> Sign(byte[] data, string serverUrl, IWebProxy proxy) => throw new NotSupportedException();
+            public Task<byte[]> Decrypt(byte[] cipher, string serverUrl, IWebProxy proxy) => throw new NotSupportedException();
+            public Task<ReregisterStatus> Reregister(string serverUrl, IWebProxy proxy) => throw new NotSupportedException();
         }
 
         private static RSA TpmKey()
@@ -94,6 +115,15 @@ namespace TpmHelperTests
             }
             Assert.False(host.RetryJobHeld);
             Assert.Equal((false, false), await tpmHelper.CheckTpmStatusAsync());
+        }
+
+        [Fact]
+        public async Task FirstStart_NoTagInTokenNorDevice_NotRegistered()
+        {
+            var host = new Host(null, new UntaggedTokenDeviceManager());
+
+            Assert.Equal((false, true), await host.Start().CheckTpmStatusAsync());
+            Assert.Null(host.Setting(EAppSetting.IsTpmRegistered));
         }
 
         [Fact]
