@@ -120,8 +120,8 @@ namespace Torritix.SupportAssist.Client.Plugin.TpmHelper
                 }
 
                 //chack if Tpm registration is already done
-                bool isTpmReisteredInApplication = CentralDataStore.GetAppSettingsValueAsync(EAppSetting.IsTpmRegistered).GetAsyncResult(false).GetBoolValueFromString();
-                if (isTpmReisteredInApplication)
+                bool isTpmRegisteredInApplication = CentralDataStore.GetAppSettingsValueAsync(EAppSetting.IsTpmRegistered).GetAsyncResult(false).GetBoolValueFromString();
+                if (isTpmRegisteredInApplication)
                 {
                     _logger.Info("Tpm registration is already done");
                     //Unsubscribe for Retry if available                    
@@ -162,16 +162,16 @@ namespace Torritix.SupportAssist.Client.Plugin.TpmHelper
 
                 // Removing the handler first keeps it attached once, however many times this path
                 // runs.
-                enhancedDeviceManager.RegistrationResponse -= OnRegistrationReponse;
-                enhancedDeviceManager.RegistrationResponse += OnRegistrationReponse;
+                enhancedDeviceManager.RegistrationResponse -= OnRegistrationResponse;
+                enhancedDeviceManager.RegistrationResponse += OnRegistrationResponse;
 
                 string serverUrl = ServerUrl;
-                var jwttring = await enhancedDeviceManager.GetJwt(serverUrl, GetDeviceProxy());
+                var jwtString = await enhancedDeviceManager.GetJwt(serverUrl, GetDeviceProxy());
                 // The plugin can report failure through the RegistrationResponse event instead of
                 // a token. Waiting up to 3000 ms lets that handler log the failure and set up a
                 // retry while the flag is still true. The handler signals _responseEvent to end
                 // the wait early.
-                if (string.IsNullOrEmpty(jwttring))
+                if (string.IsNullOrEmpty(jwtString))
                 {
                     _logger.Error($"JWT string is null/empty.");
                     _responseEvent = new AutoResetEvent(false);
@@ -183,7 +183,7 @@ namespace Torritix.SupportAssist.Client.Plugin.TpmHelper
                     responseEvent.Dispose();
                     return false;
                 }
-                bool isJwtAndServicetagValidated = ValidateJwtServiceTag(jwttring);
+                bool isJwtAndServicetagValidated = ValidateJwtServiceTag(jwtString);
                 if (isJwtAndServicetagValidated)
                 {
                     _logger.Info($"TPM registration successful");
@@ -240,8 +240,8 @@ namespace Torritix.SupportAssist.Client.Plugin.TpmHelper
                 // Clearing the flag stops registration failures raised during signing from
                 // scheduling registration retries.
                 _isRegistrationInProgress = false;
-                enhancedDeviceManager.RegistrationResponse -= OnRegistrationReponse;
-                enhancedDeviceManager.RegistrationResponse += OnRegistrationReponse;
+                enhancedDeviceManager.RegistrationResponse -= OnRegistrationResponse;
+                enhancedDeviceManager.RegistrationResponse += OnRegistrationResponse;
 
                 string serverUrl = ServerUrl;
                 // The digest and signature are sent back Base64 encoded. Null or a missing part
@@ -283,20 +283,20 @@ namespace Torritix.SupportAssist.Client.Plugin.TpmHelper
                 }
 
                 _isRegistrationInProgress = false;
-                enhancedDeviceManager.RegistrationResponse -= OnRegistrationReponse;
-                enhancedDeviceManager.RegistrationResponse += OnRegistrationReponse;
+                enhancedDeviceManager.RegistrationResponse -= OnRegistrationResponse;
+                enhancedDeviceManager.RegistrationResponse += OnRegistrationResponse;
 
                 string serverUrl = ServerUrl;
                 // A cipher that is not valid Base64 throws here and the method returns null.
-                var decryped = await enhancedDeviceManager.Decrypt(Convert.FromBase64String(cipher), serverUrl, GetDeviceProxy());
-                if (decryped == null)
+                var decrypted = await enhancedDeviceManager.Decrypt(Convert.FromBase64String(cipher), serverUrl, GetDeviceProxy());
+                if (decrypted == null)
                 {
                     _logger.Error("Tpm decrypted result is null");
                     return null;
                 }
                 else
                 {
-                    return Convert.ToBase64String(decryped);
+                    return Convert.ToBase64String(decrypted);
                 }
             }
             catch (Exception ex)
@@ -337,8 +337,8 @@ namespace Torritix.SupportAssist.Client.Plugin.TpmHelper
                 }
 
                 _isRegistrationInProgress = false;
-                enhancedDeviceManager.RegistrationResponse -= OnRegistrationReponse;
-                enhancedDeviceManager.RegistrationResponse += OnRegistrationReponse;
+                enhancedDeviceManager.RegistrationResponse -= OnRegistrationResponse;
+                enhancedDeviceManager.RegistrationResponse += OnRegistrationResponse;
 
                 string serverUrl = ServerUrl;
                 var status = await enhancedDeviceManager.Reregister(serverUrl, GetDeviceProxy());
@@ -436,7 +436,7 @@ namespace Torritix.SupportAssist.Client.Plugin.TpmHelper
         /// </summary>
         /// <param name="sender">instance of the plugin</param>
         /// <param name="eventArgs">Response of the plugin registration request</param>
-        private void OnRegistrationReponse(object sender, ResponseEventArgs eventArgs)
+        private void OnRegistrationResponse(object sender, ResponseEventArgs eventArgs)
         {
             try
             {
@@ -568,13 +568,13 @@ namespace Torritix.SupportAssist.Client.Plugin.TpmHelper
                 // The claim name match ignores case. A missing claim gives null.
                 var serviceTag = decodedJwt.Claims.FirstOrDefault(c => c.Type.Equals("st", StringComparison.InvariantCultureIgnoreCase))?.Value;
                 var deviceDetails = CentralDataStore.GetDeviceDetailsAsync().GetAsyncResult(false);
-                var spenumerated = deviceDetails?.ServiceTag;
+                var deviceServiceTag = deviceDetails?.ServiceTag;
 
                 // This is an ordinal comparison that is case sensitive. A token without a service
                 // tag never passes, even when the device details have none either.
-                if (string.IsNullOrEmpty(serviceTag) || !string.Equals(serviceTag, spenumerated))
+                if (string.IsNullOrEmpty(serviceTag) || !string.Equals(serviceTag, deviceServiceTag))
                 {
-                    _logger.Error($"JWT validation failed, Jwt st: {serviceTag} and SA st: {spenumerated} ");
+                    _logger.Error($"JWT validation failed, Jwt st: {serviceTag} and SA st: {deviceServiceTag} ");
                     return false;
                 }
                 else
