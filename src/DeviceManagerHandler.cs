@@ -165,8 +165,7 @@ namespace Torritix.SupportAssist.Client.Plugin.TpmHelper
                 enhancedDeviceManager.RegistrationResponse -= OnRegistrationResponse;
                 enhancedDeviceManager.RegistrationResponse += OnRegistrationResponse;
 
-                string serverUrl = ServerUrl;
-                var jwtString = await enhancedDeviceManager.GetJwt(serverUrl, GetDeviceProxy());
+                var jwtString = await enhancedDeviceManager.GetJwt(ServerUrl, GetDeviceProxy());
                 // The plugin can report failure through the RegistrationResponse event instead of
                 // a token. Waiting up to 3000 ms lets that handler log the failure and set up a
                 // retry while the flag is still true. The handler signals _responseEvent to end
@@ -243,11 +242,10 @@ namespace Torritix.SupportAssist.Client.Plugin.TpmHelper
                 enhancedDeviceManager.RegistrationResponse -= OnRegistrationResponse;
                 enhancedDeviceManager.RegistrationResponse += OnRegistrationResponse;
 
-                string serverUrl = ServerUrl;
                 // The digest and signature are sent back Base64 encoded. Null or a missing part
                 // means failure.
                 byte[] dataToSign = Encoding.UTF8.GetBytes(data);
-                var (digest, signature) = await enhancedDeviceManager.Sign(dataToSign, serverUrl, GetDeviceProxy());
+                var (digest, signature) = await enhancedDeviceManager.Sign(dataToSign, ServerUrl, GetDeviceProxy());
                 if (digest == null || signature == null)
                 {
                     _logger.Error("Tpm digest or signature is null");
@@ -286,9 +284,8 @@ namespace Torritix.SupportAssist.Client.Plugin.TpmHelper
                 enhancedDeviceManager.RegistrationResponse -= OnRegistrationResponse;
                 enhancedDeviceManager.RegistrationResponse += OnRegistrationResponse;
 
-                string serverUrl = ServerUrl;
                 // A cipher that is not valid Base64 throws here and the method returns null.
-                var decrypted = await enhancedDeviceManager.Decrypt(Convert.FromBase64String(cipher), serverUrl, GetDeviceProxy());
+                var decrypted = await enhancedDeviceManager.Decrypt(Convert.FromBase64String(cipher), ServerUrl, GetDeviceProxy());
                 if (decrypted == null)
                 {
                     _logger.Error("Tpm decrypted result is null");
@@ -340,8 +337,7 @@ namespace Torritix.SupportAssist.Client.Plugin.TpmHelper
                 enhancedDeviceManager.RegistrationResponse -= OnRegistrationResponse;
                 enhancedDeviceManager.RegistrationResponse += OnRegistrationResponse;
 
-                string serverUrl = ServerUrl;
-                var status = await enhancedDeviceManager.Reregister(serverUrl, GetDeviceProxy());
+                var status = await enhancedDeviceManager.Reregister(ServerUrl, GetDeviceProxy());
                 _logger.Info($"Tpm Reregister Attempt count: {attemptCount}, completed with status : {status}");
 
                 // NoReregistration also counts as success, since nothing had to be done.
@@ -369,7 +365,7 @@ namespace Torritix.SupportAssist.Client.Plugin.TpmHelper
         /// </summary>
         public void SubscribeForTpmRegistrationRetryJob()
         {
-            int tpmRegistrationRetryCount = (CentralDataStore.GetAppSettingsValueAsync(EAppSetting.TpmRegistrationRetryCount).GetAsyncResult(false)).GetIntFromString();
+            int tpmRegistrationRetryCount = CentralDataStore.GetAppSettingsValueAsync(EAppSetting.TpmRegistrationRetryCount).GetAsyncResult(false).GetIntFromString();
             // The same cap as DoTpmRegistrationAsync. The count is read again because the event
             // handlers also call this method.
             if (tpmRegistrationRetryCount >= 6)
@@ -591,7 +587,7 @@ namespace Torritix.SupportAssist.Client.Plugin.TpmHelper
         }
         public bool IsRetryEventExist()
         {
-            return (Scheduler.IsScheduledCriteriaAvailableAsync(EScheduleEventName.HalfHourTpmRegistrationRetryJob.ToString())).GetAsyncResult(false);
+            return Scheduler.IsScheduledCriteriaAvailableAsync(EScheduleEventName.HalfHourTpmRegistrationRetryJob.ToString()).GetAsyncResult(false);
         }
 
         private string GetServerUrl()

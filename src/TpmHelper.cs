@@ -330,8 +330,7 @@ namespace Torritix.SupportAssist.Client.Plugin.TpmHelper
         {
             try
             {
-                var data = await _deviceManagerHandler.GetDecryptedDataAsync(cipher);
-                return data;
+                return await _deviceManagerHandler.GetDecryptedDataAsync(cipher);
             }
             catch (Exception exception)
             {
