@@ -78,7 +78,7 @@ namespace Torritix.SupportAssist.Client.Plugin.TpmHelper
     /// Tpm Helper Plugin class
     /// </summary>
     [SupportedOSPlatform("windows")]
-    [Plugin("{C042327F-B84D-4318-B260-521B603D13EB}", PluginName, Version = PluginVersion)]
+    [Plugin(PluginId, PluginName, Version = PluginVersion)]
     [Descriptor(Description = PluginDescription)]
     [Publisher(Name = PublisherCompany, Website = PublisherWebsite, Support = PublisherSupport)]
     [PublishedInterface(typeof(AgentContracts.ITpmHelper))]
